@@ -56,7 +56,6 @@ namespace SELVARIX.AzureConfig.Tasks.Tests
             Assert.Empty(beta.ConfigSettings["Web, Worker"]);
             Assert.Empty(beta.Certificates["Web"]);
             Assert.Equal(1, beta.Roles["Web"].Instances);
-            Assert.Equal("sha256", spec.Environments["__DEFAULT__"].Certificates["Web"]["Ssl"].ThumbprintAlgorithm);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace SELVARIX.AzureConfig.Tasks.Tests
         /// <summary>
         /// Copies the example's input (csdef, base cscfg, azureconfig.json) to a new temp folder.
         /// </summary>
-        internal static string CopySampleInput()
+        static string CopySampleInput()
         {
             var dir = Directory.CreateTempSubdirectory("azcfg").FullName;
             foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "input")))
