@@ -72,10 +72,10 @@ namespace SELVARIX.AzureConfig.Tasks
             {
                 // Reading purges any name that has since been given a value, e.g. missing {A, B}
                 // with settings {B} returns {A}.
-                var unionWithSettings = _missing.Intersect(Settings.Keys);
-                if (unionWithSettings.Any()) //Some config setting is both missing and present, purge from missing
+                var alsoInSettings = _missing.Intersect(Settings.Keys);
+                if (alsoInSettings.Any()) //Some config setting is both missing and present, purge from missing
                 {
-                    _missing = new HashSet<string>(_missing.Except(unionWithSettings)); //This is only possible if this property gets call after the mutable backing ISet changed
+                    _missing = new HashSet<string>(_missing.Except(alsoInSettings)); //This is only possible if this property gets call after the mutable backing ISet changed
                 }            
                 return _missing;
             }

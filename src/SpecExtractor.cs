@@ -305,28 +305,28 @@ namespace SELVARIX.AzureConfig.Tasks
             // neighbours record as deltas.
             foreach (var env in envs.OrderBy(x => x.Name))
             {
-                var spec_env = new EnvironmentSpec { ProfileName = env.Name };
+                var envSpec = new EnvironmentSpec { ProfileName = env.Name };
 
                 // Every environment is added, even one whose roles all have zero instances.
                 // SpecProcessor filters those out later.
-                spec.Environments[env.Name] = spec_env;
+                spec.Environments[env.Name] = envSpec;
 
                 foreach (var pair in env.InstancesByRole)
                 {
                     // Only add set up roles.
                     if (pair.Value > 0)
-                        spec_env.Roles[pair.Key] = new RoleSpec { Instances = pair.Value };
+                        envSpec.Roles[pair.Key] = new RoleSpec { Instances = pair.Value };
                 }
 
                 //if we have parent, set up link and only record deltas
-                spec_env.Parent = parentEnv;
+                envSpec.Parent = parentEnv;
 
                 foreach (var pair in env.SettingsByRole)
                 {
                     var newValues = new Dictionary<string, string>();
                     // The group entry is created even when every value matches the parent and it
                     // ends up empty. This keeps the role group known in the environment.
-                    spec_env.ConfigSettings[pair.Key] = newValues;
+                    envSpec.ConfigSettings[pair.Key] = newValues;
                     foreach (var setting in pair.Value)
                     {
                         // A value is skipped only when the parent has the exact same role-group
@@ -345,7 +345,7 @@ namespace SELVARIX.AzureConfig.Tasks
                 foreach (var pair in env.CertsByRole)
                 {
                     var newCerts = new Dictionary<string, CertSpec>();
-                    spec_env.Certificates[pair.Key] = newCerts;
+                    envSpec.Certificates[pair.Key] = newCerts;
                     foreach (var cert in pair.Value)
                     {
                         if (parentCerts != null &&

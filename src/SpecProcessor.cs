@@ -26,13 +26,13 @@ namespace SELVARIX.AzureConfig.Tasks
             //not present in the cscfg. this problem exists across all envs so iterate over (envs[x].Roles).
             //Also, for every role, determine which settings need to be filled in from default/custom
             //and then ensure those exist in all config files for that role.
-            foreach (var printRoles in from r in envs.Values.SelectMany(e => e.Roles.Values) group r by r.RoleName)
+            foreach (var roleAcrossEnvs in from r in envs.Values.SelectMany(e => e.Roles.Values) group r by r.RoleName)
             {
                 // The union of setting keys used by any environment gives each role a complete key
                 // set. AddMissing then makes every environment's copy of that role contain all of
                 // those keys.
-                var currentSettings = printRoles.SelectMany(x => x.ConfigSettings.Settings.Keys);
-                printRoles.ToList().ForEach(x => x.Details.ConfigurationSettingKeys.UnionWith(currentSettings));
+                var currentSettings = roleAcrossEnvs.SelectMany(x => x.ConfigSettings.Settings.Keys);
+                roleAcrossEnvs.ToList().ForEach(x => x.Details.ConfigurationSettingKeys.UnionWith(currentSettings));
             }
             foreach (var role in envs.Values.SelectMany(e => e.Roles.Values))
             {
@@ -93,11 +93,11 @@ namespace SELVARIX.AzureConfig.Tasks
                 {
                     var role = Ensure(roles, roleName, n => new AzureRoleDetails(n));
                     var envRole = Ensure(env.Roles, roleName, n => new AzureRoleEnvironmentDetails(role));
-                    foreach (var certKV2 in certKV.Value)
+                    foreach (var certSpecKV in certKV.Value)
                     {
                         // Assigning by name lets a certificate in this environment replace an
                         // inherited one with the same name.
-                        envRole.Certificates[certKV2.Key] = new AzureCertificate { Thumbprint = certKV2.Value.Thumbprint, ThumbprintAlgorithm = certKV2.Value.ThumbprintAlgorithm };
+                        envRole.Certificates[certSpecKV.Key] = new AzureCertificate { Thumbprint = certSpecKV.Value.Thumbprint, ThumbprintAlgorithm = certSpecKV.Value.ThumbprintAlgorithm };
                     }
                 }
             }
