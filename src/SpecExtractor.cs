@@ -31,7 +31,7 @@ namespace SELVARIX.AzureConfig.Tasks
             if (string.IsNullOrEmpty(configDir) || !Directory.Exists(configDir))
                 throw new ArgumentException(configDir + " does not exist");
 
-            var csdefFile = Path.Combine(configDir, "ServiceDefinition.csdef");
+            var csdefFile = Path.Combine(configDir, FileGenerator.CsdefName);
             if (!File.Exists(csdefFile))
                 throw new ArgumentException(csdefFile + " does not exist");
 
@@ -106,7 +106,7 @@ namespace SELVARIX.AzureConfig.Tasks
                 // empty group and is stored as "__DEFAULT__". A later file with the same key
                 // overwrites the earlier one.
                 var envname = _CscfgNamePat.Match(cscfg).Groups["env"].Value;
-                envname = string.IsNullOrEmpty(envname) ? "__DEFAULT__" : envname;
+                envname = string.IsNullOrEmpty(envname) ? FileGenerator.DefaultEnvName : envname;
 
                 retval[envname] = XDocument.Load(cscfg);
             }

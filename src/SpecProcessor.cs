@@ -65,7 +65,7 @@ namespace SELVARIX.AzureConfig.Tasks
                     var role = Ensure(roles, roleKV.Key, n => new AzureRoleDetails(n));
                     // Roles are created even when Instances is 0. That is why the filter in
                     // Process checks for at least one role with instances.
-                    var envRole = Ensure<AzureRoleEnvironmentDetails>(env.Roles, roleKV.Key, n => new AzureRoleEnvironmentDetails(role));
+                    var envRole = Ensure(env.Roles, roleKV.Key, n => new AzureRoleEnvironmentDetails(role));
                     envRole.Instances = roleKV.Value.Instances;
                 }
             }
